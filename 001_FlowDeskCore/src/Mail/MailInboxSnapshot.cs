@@ -31,6 +31,8 @@ public sealed record MailFolder(
     MailFolderRole Role,
     bool CanSelect = true)
 {
+    public const string InboxFullName = "INBOX";
+
     public static MailFolder Inbox { get; } = new(
         "INBOX",
         "받은편지함",

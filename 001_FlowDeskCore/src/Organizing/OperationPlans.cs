@@ -28,9 +28,10 @@ public sealed record OperationItemResult(Guid ItemId, OperationItemState State, 
 public sealed record OperationResult(Guid PlanId, DateTimeOffset CompletedUtc, IReadOnlyList<OperationItemResult> Items)
 {
     /// <summary>
-    /// UndoAvailable also counts as success, so undoable items are not left out of Succeeded.
+    /// A finished move or copy (Succeeded), Completed and UndoAvailable all count as success, so
+    /// undoable items are not left out of Succeeded.
     /// </summary>
-    public int Succeeded => Items.Count(item => item.State is OperationItemState.Completed or OperationItemState.UndoAvailable);
+    public int Succeeded => Items.Count(item => item.State is OperationItemState.Succeeded or OperationItemState.Completed or OperationItemState.UndoAvailable);
     public int Failed => Items.Count(item => item.State == OperationItemState.Failed);
     public int Skipped => Items.Count(item => item.State == OperationItemState.Skipped);
 }

@@ -235,11 +235,11 @@ public sealed class JournalVolumeIndexer
         _roots.Any(root => Contains(root, path)) &&
         !_excluded.Any(root => Contains(root, path));
     /// <summary>
-    /// Compares on a backslash boundary, so C:\Data does not match C:\Database.
+    /// Compares on a directory separator boundary, so C:\Data does not match C:\Database.
     /// </summary>
     private static bool Contains(string root, string path) =>
         path.Equals(root, StringComparison.OrdinalIgnoreCase) ||
-        path.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+        path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     private static string[] Normalize(IEnumerable<string> paths) =>
         paths.Select(Path.GetFullPath)
             .Select(Path.TrimEndingDirectorySeparator)

@@ -1,0 +1,10 @@
+namespace FlowDesk.Core.Models;
+
+public enum FileListColumn
+{
+    Name,
+    ParentPath,
+    Modified,
+    Type,
+    Size
+}

@@ -1,0 +1,8 @@
+namespace FlowDesk.Infrastructure.Indexing;
+
+public enum IndexRootKind
+{
+    StandardFolder,
+    LocalNtfs,
+    Network
+}
