@@ -62,4 +62,17 @@ public sealed class MailTests : IDisposable
         using var lease = store.AcquireLease();
         Assert.Throws<MailOperationException>(() => store.AcquireLease());
     }
+
+    [Fact]
+    public void KeysOfOneRequestMustAgree()
+    {
+        var key = new MailMessageKey("host:993/user", 7, 1);
+
+        ImapMailProvider.ValidateKeys([key, key with { Uid = 2 }]);
+        Assert.Throws<MailOperationException>(() => ImapMailProvider.ValidateKeys([]));
+        Assert.Throws<MailOperationException>(() => ImapMailProvider.ValidateKeys([key with { Uid = 0 }]));
+        Assert.Throws<MailOperationException>(() => ImapMailProvider.ValidateKeys([key, key]));
+        Assert.Throws<MailOperationException>(() => ImapMailProvider.ValidateKeys([key, key with { Uid = 2, FolderFullName = "Archive" }]));
+        Assert.Throws<MailOperationException>(() => ImapMailProvider.ValidateKeys([key, key with { Uid = 2, UidValidity = 8 }]));
+    }
 }
