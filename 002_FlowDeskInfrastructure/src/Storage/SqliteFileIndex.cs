@@ -94,8 +94,7 @@ public sealed class SqliteFileIndex : IFileIndexStore
     public async Task RemovePathAsync(string path, CancellationToken cancellationToken)
     {
         using var connection = Open();
-        await ExecuteAsync(connection, null, "DELETE FROM file_entry WHERE " + AtOrUnder("$path") + ";", cancellationToken,
-            PathParameters("$path", path)).ConfigureAwait(false);
+        await DeleteAsync(connection, null, path, null, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -113,9 +112,7 @@ public sealed class SqliteFileIndex : IFileIndexStore
     public async Task PruneFolderGenerationAsync(string root, string generation, CancellationToken cancellationToken)
     {
         using var connection = Open();
-        await ExecuteAsync(connection, null,
-            "DELETE FROM file_entry WHERE " + AtOrUnder("$path") + " AND scan_generation IS NOT $generation;",
-            cancellationToken, [.. PathParameters("$path", root), ("$generation", generation)]).ConfigureAwait(false);
+        await DeleteAsync(connection, null, root, generation, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<JournalCheckpoint?> GetJournalCheckpointAsync(string volumeRoot, CancellationToken cancellationToken)
@@ -154,9 +151,7 @@ public sealed class SqliteFileIndex : IFileIndexStore
             cancellationToken, ("$volume_root", checkpoint.VolumeRoot), ("$generation", generation)).ConfigureAwait(false);
         foreach (var root in roots)
         {
-            await ExecuteAsync(connection, transaction,
-                "DELETE FROM file_entry WHERE " + AtOrUnder("$path") + " AND scan_generation IS NOT $generation;",
-                cancellationToken, [.. PathParameters("$path", root), ("$generation", generation)]).ConfigureAwait(false);
+            await DeleteAsync(connection, transaction, root, generation, cancellationToken).ConfigureAwait(false);
         }
         await SaveCheckpointAsync(connection, transaction, checkpoint with { BaselineComplete = true }, cancellationToken)
             .ConfigureAwait(false);
@@ -194,8 +189,7 @@ public sealed class SqliteFileIndex : IFileIndexStore
             {
                 foreach (var path in oldPaths.Where(path => !entries.Any(entry => entry.FullPath.Equals(path, StringComparison.OrdinalIgnoreCase))))
                 {
-                    await ExecuteAsync(connection, transaction, "DELETE FROM file_entry WHERE " + AtOrUnder("$path") + ";",
-                        cancellationToken, PathParameters("$path", path)).ConfigureAwait(false);
+                    await DeleteAsync(connection, transaction, path, null, cancellationToken).ConfigureAwait(false);
                 }
             }
             foreach (var entry in entries)
@@ -309,6 +303,16 @@ public sealed class SqliteFileIndex : IFileIndexStore
             """, cancellationToken, ("$volume_root", checkpoint.VolumeRoot), ("$volume_identity", checkpoint.VolumeIdentity),
             ("$journal_id", checkpoint.JournalId), ("$next_usn", checkpoint.NextUsn), ("$scope", checkpoint.Scope),
             ("$baseline_complete", checkpoint.BaselineComplete));
+
+    /// <summary>
+    /// Deletes the row at path and every row under it; with a generation, only the rows that the
+    /// scan of that generation did not tag.
+    /// </summary>
+    private static Task<int> DeleteAsync(
+        SqliteConnection connection, SqliteTransaction? transaction, string path, string? generation, CancellationToken cancellationToken) =>
+        ExecuteAsync(connection, transaction,
+            "DELETE FROM file_entry WHERE " + AtOrUnder("$path") + (generation is null ? ";" : " AND scan_generation IS NOT $generation;"),
+            cancellationToken, [.. PathParameters("$path", path), ("$generation", generation)]);
 
     /// <summary>
     /// The row at the named path and every row under it, found by the path with one trailing
