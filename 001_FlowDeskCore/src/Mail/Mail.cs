@@ -19,6 +19,16 @@ public interface IMailProvider
     Task DownloadAttachmentAsync(MailAccount account, MailMessageKey key, string appPassword, MailAttachment attachment, Stream destination, CancellationToken cancellationToken);
 }
 
+/// <summary>
+/// Keeps each account's app password outside the mail cache; the caller hands in the store.
+/// </summary>
+public interface IMailCredentialStore
+{
+    string? Read(string accountId);
+    void Write(string accountId, string password);
+    void Delete(string accountId);
+}
+
 public sealed class MailSignInException : Exception
 {
     /// <summary>
