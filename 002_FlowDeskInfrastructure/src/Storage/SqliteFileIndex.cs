@@ -84,9 +84,10 @@ public sealed class SqliteFileIndex : IFileIndexStore
     {
         using var connection = Open();
         using var transaction = connection.BeginTransaction();
+        using var upsert = Command(connection, transaction, Upsert);
         foreach (var file in files)
         {
-            await UpsertAsync(transaction, file, cancellationToken).ConfigureAwait(false);
+            await UpsertAsync(upsert, file, cancellationToken).ConfigureAwait(false);
         }
         transaction.Commit();
     }
@@ -177,6 +178,7 @@ public sealed class SqliteFileIndex : IFileIndexStore
         using var transaction = connection.BeginTransaction();
         var known = await ReferencePathsAsync(connection, transaction, checkpoint.VolumeRoot,
             changes.Select(change => change.FileReference).ToArray(), cancellationToken).ConfigureAwait(false);
+        using var upsert = Command(connection, transaction, Upsert);
         foreach (var change in changes)
         {
             var oldPaths = known.GetValueOrDefault(change.FileReference) ?? [];
@@ -194,7 +196,7 @@ public sealed class SqliteFileIndex : IFileIndexStore
             }
             foreach (var entry in entries)
             {
-                await UpsertAsync(transaction, entry with
+                await UpsertAsync(upsert, entry with
                 {
                     VolumeRoot = checkpoint.VolumeRoot,
                     NtfsFileReference = change.FileReference
@@ -220,9 +222,12 @@ public sealed class SqliteFileIndex : IFileIndexStore
         }
     }
 
-    private static async Task UpsertAsync(SqliteTransaction transaction, IndexedFile file, CancellationToken cancellationToken)
+    /// <summary>
+    /// One upsert command serves a whole batch, so its statement is prepared once.
+    /// </summary>
+    private static async Task UpsertAsync(SqliteCommand upsert, IndexedFile file, CancellationToken cancellationToken)
     {
-        await ExecuteAsync(transaction.Connection!, transaction, Upsert, cancellationToken,
+        await ExecuteAsync(upsert, cancellationToken,
             ("$full_path", file.FullPath), ("$name", file.Name), ("$extension", file.Extension), ("$size", file.Size),
             ("$modified_utc", file.ModifiedUtc.UtcTicks), ("$created_utc", file.CreatedUtc.UtcTicks),
             ("$attributes", (int)file.Attributes), ("$is_directory", file.IsDirectory),
@@ -242,10 +247,8 @@ public sealed class SqliteFileIndex : IFileIndexStore
             cancellationToken, [.. PathParameters("$new", newPath), .. PathParameters("$old", oldPath)])
             .ConfigureAwait(false);
         var rows = new List<(long Id, string Path)>();
-        using (var command = connection.CreateCommand())
+        using (var command = Command(connection, transaction, "SELECT id, full_path FROM file_entry WHERE " + AtOrUnder("$path") + ";"))
         {
-            command.Transaction = transaction;
-            command.CommandText = "SELECT id, full_path FROM file_entry WHERE " + AtOrUnder("$path") + ";";
             foreach (var (name, value) in PathParameters("$path", oldPath)) command.Parameters.AddWithValue(name, value);
             using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
             while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false)) rows.Add((reader.GetInt64(0), reader.GetString(1)));
@@ -273,12 +276,10 @@ public sealed class SqliteFileIndex : IFileIndexStore
         SqliteConnection connection, SqliteTransaction? transaction, string volumeRoot, IReadOnlyList<long> references,
         CancellationToken cancellationToken)
     {
-        using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = """
+        using var command = Command(connection, transaction, """
             SELECT ntfs_file_reference, full_path FROM file_entry
             WHERE volume_root = $volume_root AND ntfs_file_reference IN (SELECT value FROM json_each($references));
-            """;
+            """);
         command.Parameters.AddWithValue("$volume_root", volumeRoot);
         command.Parameters.AddWithValue("$references", JsonSerializer.Serialize(references));
         var paths = new Dictionary<long, List<string>>();
@@ -331,10 +332,23 @@ public sealed class SqliteFileIndex : IFileIndexStore
         SqliteConnection connection, SqliteTransaction? transaction, string sql, CancellationToken cancellationToken,
         params (string Name, object? Value)[] parameters)
     {
-        using var command = connection.CreateCommand();
+        using var command = Command(connection, transaction, sql);
+        return await ExecuteAsync(command, cancellationToken, parameters).ConfigureAwait(false);
+    }
+
+    private static Task<int> ExecuteAsync(
+        SqliteCommand command, CancellationToken cancellationToken, params (string Name, object? Value)[] parameters)
+    {
+        command.Parameters.Clear();
+        foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+        return command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    private static SqliteCommand Command(SqliteConnection connection, SqliteTransaction? transaction, string sql)
+    {
+        var command = connection.CreateCommand();
         command.Transaction = transaction;
         command.CommandText = sql;
-        foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value ?? DBNull.Value);
-        return await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        return command;
     }
 }
