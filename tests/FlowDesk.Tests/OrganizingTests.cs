@@ -37,6 +37,25 @@ public sealed class OrganizingTests : IDisposable
     }
 
     [Fact]
+    public async Task ACopyCancelledPartWayLeavesNoTarget()
+    {
+        var source = _folder.File("in/large.bin");
+        using (var stream = File.OpenWrite(source)) stream.SetLength(256L << 20);
+        var copy = OperationPlanFactory.CreateCopyPlan([FileMetadataFactory.Create(source)], _folder.Path("out"));
+        var target = copy.Items[0].TargetPath!;
+        using var cancellation = new CancellationTokenSource();
+        var canceller = Task.Factory.StartNew(() =>
+        {
+            SpinWait.SpinUntil(() => File.Exists(target), TimeSpan.FromSeconds(10));
+            cancellation.Cancel();
+        }, TaskCreationOptions.LongRunning);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _executor.ExecuteAsync(copy, null, cancellation.Token));
+        await canceller;
+        Assert.False(File.Exists(target));
+    }
+
+    [Fact]
     public async Task ASourceChangedAfterThePreviewFails()
     {
         var source = _folder.File("in/report.txt", "report");

@@ -214,8 +214,9 @@ public sealed class FileIndexWatcher : IAsyncDisposable
             foreach (var root in _reconcile.Keys)
             {
                 // The key is removed before scanning, so a new request made during the scan adds
-                // it again and triggers another pass.
-                _reconcile.TryRemove(root, out _);
+                // it again and triggers another pass. A root unwatched since the snapshot is gone
+                // already and is skipped.
+                if (!_reconcile.TryRemove(root, out _)) continue;
                 try
                 {
                     lock (_watchers)

@@ -879,6 +879,12 @@ public sealed class MailWorkspace(
             }
         }
         catch (OperationCanceledException) when (_shutdown.IsCancellationRequested) { }
+        finally
+        {
+            // The timer is released when polling ends, and `Publish` no longer changes its period.
+            lock (_lifetime) _pollTimer = null;
+            timer.Dispose();
+        }
     }
 
     private void Publish(MailWorkspaceState state)

@@ -143,8 +143,18 @@ public sealed class FileOperationExecutor
         // CreateNew makes a copy fail if a file appeared at the target after it was resolved,
         // unless Overwrite was chosen.
         var mode = conflictPolicy == ConflictPolicy.Overwrite ? FileMode.Create : FileMode.CreateNew;
-        await using var target = new FileStream(targetPath, mode, FileAccess.Write, FileShare.None, 131072, true);
-        await source.CopyToAsync(target, cancellationToken).ConfigureAwait(false);
+        var target = new FileStream(targetPath, mode, FileAccess.Write, FileShare.None, 131072, true);
+        try
+        {
+            await using (target) await source.CopyToAsync(target, cancellationToken).ConfigureAwait(false);
+        }
+        catch
+        {
+            // A copy cut short by cancellation or a write error is deleted, so no partial file is
+            // left at a target that no result names.
+            File.Delete(targetPath);
+            throw;
+        }
     }
 
     private static string? ResolveTarget(string requestedPath, ConflictPolicy conflictPolicy)
